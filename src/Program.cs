@@ -159,7 +159,7 @@ namespace Solace
             // waited on, so callers poll for it.
             ProcessStartInfo psi = new ProcessStartInfo(psExe, "-NoProfile -STA -ExecutionPolicy RemoteSigned -File \"" + script + "\" -NoWindow");
             psi.UseShellExecute = false; psi.CreateNoWindow = true; psi.WorkingDirectory = Dir;
-            Process.Start(psi);
+            Process.Start(psi)?.Dispose();
             Log("started her helper");
         }
         public static void Restart()          // bow out and bring up a fresh copy of this app
