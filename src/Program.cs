@@ -24,9 +24,9 @@ namespace Solace
     internal static class Program
     {
         /// <summary>
-        /// Must agree with Port; Http prepends it to relative paths such as "api/ping".
+        /// Http prepends it to relative paths such as "api/ping".
         /// </summary>
-        public static readonly string Base = "http://localhost:48765/";
+        public static readonly string Base = "http://localhost:" + Port + "/";
         public static string Dir = "";            // her Jarvis folder - with the server script in it
         public static string DataDir = "";        // writable data, under local app data
         public const string Port = "48765";
